@@ -74,11 +74,7 @@ public class InternetDiscoveryRegistration : IDisposable
         CallingThread.Current.AddOneShotTimer(RefreshInterval, () =>
         {
             Dirty();
-
-            CallingThread.Current.AddOneShotTimer(RefreshInterval, () =>
-            {
-                PeriodicRefresh();
-            });
+            PeriodicRefresh();
         });
     }
 
