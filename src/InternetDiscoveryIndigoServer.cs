@@ -91,10 +91,13 @@ public class InternetDiscoveryRegistration : IDisposable
             // and do nothing, so a burst of changes gives one registration.
             CallingThread.Current.AddOneShotTimer(DebounceInterval, () =>
             {
-                // The check reads _debounce_seq outside the lock. Comparison against the captured
-                // value is the only thing that stops superseded timers.
-                if (debounce_seq != _debounce_seq) return;
-                LOCKED_Update().Forget();
+                lock (_lock)
+                {
+                    // Comparison against the captured value is the only thing that stops
+                    // superseded timers.
+                    if (debounce_seq != _debounce_seq) return;
+                    LOCKED_Update().Forget();
+                }
             });
         }
     }

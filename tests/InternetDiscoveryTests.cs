@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Threading;
@@ -37,6 +38,40 @@ public class InternetDiscoveryTests
         Assert.InRange(expiration - TimeSpan.FromMinutes(480), started.AddSeconds(4.9), DateTime.UtcNow);
         var expected = IPAddresses.GetAll().Where(x => !IPAddress.IsLoopback(x)).Select(x => $"tcp://{x}:9100").Append("tcp://core.lab:9200");
         Assert.Equal(expected, (await Find("svc-announce", "Test:announce")).Single().services.Single().localEndpoints);
+    }
+
+    [Fact]
+    public async Task Announce_ChangeFromAnotherThreadWhileDebouncedUpdateRuns_DoesNotFailIt()
+    {
+        var console = Console.Out;
+        var log = new StringWriter();
+        Console.SetOut(TextWriter.Synchronized(log));
+        try
+        {
+            // The debounced update goes through these services for a while, and the other device
+            // is added from this thread in the meantime.
+            __registration.AddOrUpdateDevice("busy-dev", new[] { "Test:busy" });
+            for (var i = 0; i < 10000; i++)
+            {
+                __registration.AddOrUpdateService("busy-dev", "svc-busy" + i, new[] { "tcp://__LOCALADDR__:9100" });
+            }
+            // The debounced update waits behind this on the loop and starts when the gate opens.
+            var gate = new ManualResetEventSlim();
+            CallingThread.Current.Post(() => gate.Wait());
+            await Task.Delay(TimeSpan.FromSeconds(5.5));
+            gate.Set();
+            await Task.Delay(20);
+            __registration.AddOrUpdateDevice("busy-other", new[] { "Test:busy" });
+            await AnnouncedAfter("svc-busy0", "Test:busy", DateTime.MinValue, 15);
+        }
+        finally
+        {
+            Console.SetOut(console);
+            __registration.RemoveDevice("busy-dev");
+            __registration.RemoveDevice("busy-other");
+            __registration.ForceUpdate();
+        }
+        Assert.DoesNotContain("failed", log.ToString());
     }
 
     [Fact]
