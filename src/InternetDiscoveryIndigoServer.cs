@@ -54,7 +54,7 @@ public class InternetDiscoveryRegistration : IDisposable
     private static readonly TimeSpan DebounceInterval = TimeSpan.FromSeconds(5);
 
     private readonly object _lock = new object();
-    private readonly Roon.ServiceProxies.DiscoveryService.Proxy _proxy = new Roon.ServiceProxies.DiscoveryService.Proxy();
+    private readonly Proxy _proxy = new Proxy();
     private readonly Dictionary<string, Device> _devices = new Dictionary<string, Device>();
     private readonly HashSet<string> _lastdeviceids = new HashSet<string>();
 
@@ -173,7 +173,7 @@ public class InternetDiscoveryRegistration : IDisposable
         var removed_deviceids = _lastdeviceids.Where(x => !deviceids.Contains(x)).ToList();
         if (removed_deviceids.Count > 0)
         {
-            var res = await _proxy.Unregister(new UnregisterRequest() { deviceIds = removed_deviceids.ToList() });
+            var res = await _proxy.Unregister(new UnregisterRequest() { deviceIds = removed_deviceids });
             if (!res.IsSuccess)
             {
                 Log.WriteWarning($"[inetdiscovery] failed to unregister: {res}");
@@ -286,7 +286,7 @@ public class InternetDiscoveryRegistration : IDisposable
         }
     }
 
-    public void ForceUpdate(Boolean wait = true)
+    public void ForceUpdate(bool wait = true)
     {
         lock (_lock)
         {
@@ -676,7 +676,7 @@ public class InternetDiscoveryClient
         }
     }
 
-    internal readonly Roon.ServiceProxies.DiscoveryService.Proxy _proxy = new Roon.ServiceProxies.DiscoveryService.Proxy();
+    internal readonly Proxy _proxy = new Proxy();
     private readonly List<InternetDiscoveryQuery> _queries = new List<InternetDiscoveryQuery>();
     private readonly object _lock = new object();
 }
