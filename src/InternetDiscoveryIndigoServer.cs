@@ -336,12 +336,12 @@ public class InternetDiscoveryRegistration : IDisposable
                 throw new KeyNotFoundException("device_id=" + device_id + " not found in devices list");
             }
 
-            var c = device.services.Count;
+            var count = device.services.Count;
             // Every service with a matching id is removed. Dirty() runs only if the count actually
             // changed.
             device.services = device.services.Where(x => x.serviceId != service_id).ToList();
 
-            if (device.services.Count != c)
+            if (device.services.Count != count)
             {
                 Dirty();
             }
@@ -663,14 +663,14 @@ public class InternetDiscoveryClient
     /// </summary>
     public void Refresh()
     {
-        List<InternetDiscoveryQuery> tmp;
+        List<InternetDiscoveryQuery> queries;
         lock (_lock)
         {
             // Queries are copied under the lock and re-run outside it, so a query disposed during
             // the loop does not modify the list being iterated.
-            tmp = _queries.ToList();
+            queries = _queries.ToList();
         }
-        foreach (var query in tmp)
+        foreach (var query in queries)
         {
             query.Query();
         }
